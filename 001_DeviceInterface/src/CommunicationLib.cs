@@ -48,7 +48,7 @@ internal partial class CommunicationLib
 	public static unsafe extern void* _getFiberPtrId();
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "_amsg_exit")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void _amsg_exit(int p0);
 
@@ -56,248 +56,248 @@ internal partial class CommunicationLib
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	public static extern void __security_init_cookie();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "Sleep")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void Sleep(uint p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ThrowModuleLoadException")]
 	public static extern void ey(string p0, Exception p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ThrowModuleLoadException")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void ey(string p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "InvokeNativeHelper")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void ez();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ThrowNestedModuleLoadException")]
 	public static extern void fa(Exception p0, Exception p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "AddUnloadHandler")]
 	public static extern void fb(EventHandler p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "_cexit")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void _cexit();
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter")]
 	public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "??3@YAXPAX@Z")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void delete(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "??2@YAPAXI@Z")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* @new(uint p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "FlushFileBuffers")]
 	public static extern unsafe int FlushFileBuffers(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "WriteFile")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int WriteFile(void* p0, void* p1, uint p2, uint* p3, _OVERLAPPED* p4);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "ReadFile")]
 	public static extern unsafe int ReadFile(void* p0, void* p1, uint p2, uint* p3, _OVERLAPPED* p4);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "GetTickCount")]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern uint GetTickCount();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "SetCommState")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int SetCommState(void* p0, _DCB* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "GetCommState")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int GetCommState(void* p0, _DCB* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "SetupComm")]
 	public static extern unsafe int SetupComm(void* p0, uint p1, uint p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "SetCommTimeouts")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int SetCommTimeouts(void* p0, _COMMTIMEOUTS* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "PurgeComm")]
 	public static extern unsafe int PurgeComm(void* p0, uint p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "CreateFileW")]
 	public static extern unsafe void* CreateFileW(char* p0, uint p1, uint p2, _SECURITY_ATTRIBUTES* p3, uint p4, uint p5, void* p6);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "__CxxUnregisterExceptionObject")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "__CxxQueryExceptionSize")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern int __CxxQueryExceptionSize();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "__CxxDetectRethrow")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int __CxxDetectRethrow(void* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "__CxxRegisterExceptionObject")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "__CxxExceptionFilter")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "CloseHandle")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int CloseHandle(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidD_SetFeature")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe byte HidD_SetFeature(void* p0, void* p1, uint p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "GetOverlappedResult")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int GetOverlappedResult(void* p0, _OVERLAPPED* p1, uint* p2, int p3);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "WaitForSingleObject")]
 	public static extern unsafe uint WaitForSingleObject(void* p0, uint p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "CancelIo")]
 	public static extern unsafe int CancelIo(void* p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "GetLastError")]
 	public static extern uint GetLastError();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "ResetEvent")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int ResetEvent(void* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("setupapi.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "SetupDiDestroyDeviceInfoList")]
 	public static extern unsafe int SetupDiDestroyDeviceInfoList(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidD_FlushQueue")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe byte HidD_FlushQueue(void* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcscpy_s")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int wcscpy_s(char* p0, uint p1, char* p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcsncpy_s")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int wcsncpy_s(char* p0, uint p1, char* p2, uint p3);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcschr")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe char* wcschr(char* p0, [MarshalAs(UnmanagedType.U2)] char p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* malloc(uint p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "free")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void free(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("setupapi.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "SetupDiGetDeviceInterfaceDetailW")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int SetupDiGetDeviceInterfaceDetailW(void* p0, _SP_DEVICE_INTERFACE_DATA* p1, _SP_DEVICE_INTERFACE_DETAIL_DATA_W* p2, uint p3, uint* p4, _SP_DEVINFO_DATA* p5);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("setupapi.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "SetupDiEnumDeviceInterfaces")]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int SetupDiEnumDeviceInterfaces(void* p0, _SP_DEVINFO_DATA* p1, _GUID* p2, uint p3, _SP_DEVICE_INTERFACE_DATA* p4);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("setupapi.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "SetupDiGetClassDevsW")]
 	public static extern unsafe void* SetupDiGetClassDevsW(_GUID* p0, char* p1, HWND__* p2, uint p3);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidD_GetHidGuid")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void HidD_GetHidGuid(_GUID* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidD_SetNumInputBuffers")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe byte HidD_SetNumInputBuffers(void* p0, uint p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidD_GetAttributes")]
 	public static extern unsafe byte HidD_GetAttributes(void* p0, _HIDD_ATTRIBUTES* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "CreateEventA")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* CreateEventA(_SECURITY_ATTRIBUTES* p0, int p1, int p2, sbyte* p3);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidD_FreePreparsedData")]
 	public static extern unsafe byte HidD_FreePreparsedData(_HIDP_PREPARSED_DATA* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidP_GetCaps")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int HidP_GetCaps(_HIDP_PREPARSED_DATA* p0, _HIDP_CAPS* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "")]
+	[DllImport("hid.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall, EntryPoint = "HidD_GetPreparsedData")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe byte HidD_GetPreparsedData(void* p0, _HIDP_PREPARSED_DATA** p1);
 

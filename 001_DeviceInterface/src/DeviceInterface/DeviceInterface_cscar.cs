@@ -53,7 +53,7 @@ namespace DeviceInterface
     {
         public USBHIDInterfaceImp()
         {
-            m_pInterface = (HSMLLIO*)Helpers.SafeHelper.CreateNativeCObject(4);
+            m_pInterface = (HSMLLIO*)Helpers.SafeHelper.CreateNativeCObject(sizeof(HSMLLIO));
             if (m_pInterface != (HSMLLIO*)0)
             {
                 try
@@ -71,7 +71,7 @@ namespace DeviceInterface
                             throw;
                         }
                     }
-                    *((Int32*)m_pInterface) = (int)pInternal;
+                    *(HSMLLIO_internal**)m_pInterface = pInternal;
                 }
                 catch (Exception)
                 {
