@@ -653,7 +653,7 @@ internal partial class Module1
 		// The pointer value is used as a method token in this module and resolved to a callable
 		// address.
 		nint functionPointer = GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
-		return (delegate*<void*>)functionPointer.ToPointer();
+		return (delegate*<void*>)functionPointer;
 	}
 
 	internal unsafe static void WriteLogLine(Log* e, string str)
@@ -741,9 +741,9 @@ internal partial class Module1
 			// writing.
 			if (*(int*)((nint)obj + 2 * 4) == 1)
 			{
-				// The first int of obj is read as a pointer to a null-terminated UTF-16 path. The
-				// file is opened in append mode, so earlier runs are kept.
-				StreamWriter streamWriter = new StreamWriter(new string((char*)*(int*)(nint)obj), append: true);
+				// The first field of obj is a pointer to a null-terminated UTF-16 path. The file is
+				// opened in append mode, so earlier runs are kept.
+				StreamWriter streamWriter = new StreamWriter(new string(*(char**)obj), append: true);
 				streamWriter.WriteLine(data);
 				streamWriter.Close();
 				// A short pause after each write; any failure while logging is swallowed so

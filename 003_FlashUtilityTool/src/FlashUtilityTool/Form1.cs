@@ -1006,7 +1006,7 @@ namespace FlashUtilityTool
             // Same exit rules as FlashStatusThread, but driven by g_bRecovery. It returns at once
             // if recovery is not flagged on entry.
             bool bFlash = true;
-            callback = (MyCallback)Delegate.Combine(callback, new MyCallback(Func));
+            callback = (MyCallback)Delegate.Combine(callback, new MyCallback(RecFunc));
             if (Module1.g_bRecovery == bFlash)
             {
 
