@@ -1,7 +1,10 @@
 // Stand-in for the C++/CLI runtime that the C++ compiler supplied to FlashUtilityTool.exe: the
 // start-up and exit state and helpers that Module1.cs's plumbing (IsDllMainNotSet ...
-// ResolveFunctionPointer) names, its handle cells, and the C++ standard library types of the
-// std imports. Nothing in this program runs that plumbing; these declarations only let it compile.
+// ResolveFunctionPointer) names, its names for the handle cells c and g, and the C++ standard
+// library types of the std imports. Nothing in this program runs that plumbing; these
+// declarations only let it compile.
+global using HandleCell = b.c;
+global using HandleSlot = b.g;
 using System.Runtime.InteropServices;
 using b;
 
@@ -31,16 +34,6 @@ internal partial class Module1
 	internal static void _app_exit_callback() { }
 	internal static void _exit_callback() { }
 	internal static unsafe void _atexit_m_appdomain(delegate*<void> func) { }
-}
-
-[StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct HandleCell
-{
-}
-
-[StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct HandleSlot
-{
 }
 
 namespace std
