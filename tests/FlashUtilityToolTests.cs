@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Threading;
@@ -111,6 +112,8 @@ public class FlashUtilityToolTests : IDisposable
 	[Fact]
 	public void FlashToTheDeviceSucceedsWithProgressAtOneHundred()
 	{
+		// The window lists the loopback's port from the start.
+		Assert.Contains("/dev/ttyS" + LoopbackFixture.Port, Control<ComboBox>("m_pCmbPortNumber").Items.Cast<string>());
 		Flash(firmware, LoopbackFixture.Port);
 		Assert.Equal("SUCCESS", Status);
 		Assert.Equal(100U, maxProgress);
