@@ -13,8 +13,7 @@ namespace CommunicationLib
 	public enum Interface_Type
 	{
 		INTERFACE_RS232 = 0,
-		INTERFACE_USB_HID = 1,
-		INTERFACE_USB_SERIAL = 2
+		INTERFACE_USB_HID = 1
 	}
 
 	/// <summary>

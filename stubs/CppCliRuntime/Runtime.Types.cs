@@ -4,9 +4,7 @@ using System.Runtime.InteropServices;
 
 internal enum __enative_startup_state
 {
-	__uninitialized,
-	__initializing,
-	__initialized
+	__uninitialized
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -20,9 +18,7 @@ namespace b
 	{
 		internal enum State
 		{
-			Uninitialized,
-			Started,
-			Completed
+			Uninitialized
 		}
 	}
 
