@@ -148,6 +148,41 @@ public class FlashUtilityToolTests : IDisposable
 	}
 
 	[Fact]
+	public void EachRunShowsOnlyItsOwnStatusUntilItsResult()
+	{
+		CancelDuringTheTransferCancelsTheFlash();
+		Control<TextBox>("m_pTxtMocfFileForFlash").Text = firmware;
+		Click("m_buttonFlash_Click");
+		Pump(() =>
+		{
+			if (Module1.GetField("g_bFlash", All).GetValue(null).Equals(true))
+			{
+				Assert.False(Control<Button>("m_pBtnFlash").Enabled);
+				Assert.NotEqual("FLASHING CANCELLED", Status);
+			}
+			return Done("m_pCommandThread", "m_pCommandThread1");
+		});
+		Assert.Equal("SUCCESS", Status);
+		// Long enough at the recovery's 115200 for more than one tick.
+		File.WriteAllBytes(firmware, new byte[40000]);
+		const string recovering = "Dont Unplug the device Recovery in Progress.";
+		bool shown = false;
+		Control<TextBox>("m_pTxtMocfFileForRecovery").Text = firmware;
+		Click("m_buttonRecoverBrickDevice_Click");
+		Pump(() =>
+		{
+			if (Module1.GetField("g_bRecovery", All).GetValue(null).Equals(true))
+			{
+				Assert.Contains(Status, new[] { "", recovering });
+				shown |= Status == recovering;
+			}
+			return Done("m_RecoveryThread", "m_RecoveryStatusThread");
+		});
+		Assert.True(shown);
+		Assert.Equal("Recovered Successfully", Status);
+	}
+
+	[Fact]
 	public void RecoverySucceedsWithADeviceAndFailsWithout()
 	{
 		Recover(LoopbackFixture.Port);

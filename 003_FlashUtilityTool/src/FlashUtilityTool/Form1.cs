@@ -871,7 +871,7 @@ namespace FlashUtilityTool
             // until progress reaches exactly 100 or another thread clears g_bFlash.
             bool bFlash = true;
             // register the progress callback
-            callback = (MyCallback)Delegate.Combine(callback, new MyCallback(Func));
+            callback = new MyCallback(Func);
             if (Module1.g_bFlash == bFlash)
             {
 
@@ -1006,7 +1006,7 @@ namespace FlashUtilityTool
             // Same exit rules as FlashStatusThread, but driven by g_bRecovery. It returns at once
             // if recovery is not flagged on entry.
             bool bFlash = true;
-            callback = (MyCallback)Delegate.Combine(callback, new MyCallback(RecFunc));
+            callback = new MyCallback(RecFunc);
             if (Module1.g_bRecovery == bFlash)
             {
 
