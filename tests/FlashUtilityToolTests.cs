@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -116,6 +117,8 @@ public class FlashUtilityToolTests : IDisposable
 		Assert.Contains("/dev/ttyS" + LoopbackFixture.Port, Control<ComboBox>("m_pCmbPortNumber").Items.Cast<string>());
 		Flash(firmware, LoopbackFixture.Port);
 		Assert.Equal("SUCCESS", Status);
+		// No blink of the status thread lands after the result.
+		Assert.Equal(Color.White, Control<TextBox>("m_pTxtStatus").BackColor);
 		Assert.Equal(100U, maxProgress);
 		Assert.True(Control<Button>("m_pBtnFlash").Enabled);
 	}

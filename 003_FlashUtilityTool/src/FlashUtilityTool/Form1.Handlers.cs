@@ -163,9 +163,6 @@ namespace FlashUtilityTool
             m_pTxtStatus.Text = "";
 
             Module1.g_bFlash = true;
-            m_pCommandThread = new Thread(FlashThread);
-            m_pCommandThread.IsBackground = true;
-            m_pCommandThread.Start();
             // Closed mid-transfer, the window is gone before the status thread's last update.
             m_pCommandThread1 = new Thread(() =>
             {
@@ -179,6 +176,10 @@ namespace FlashUtilityTool
             });
             m_pCommandThread1.IsBackground = true;
             m_pCommandThread1.Start();
+            // FlashThread waits for the status thread, so that one starts first.
+            m_pCommandThread = new Thread(FlashThread);
+            m_pCommandThread.IsBackground = true;
+            m_pCommandThread.Start();
         }
 
         private unsafe void m_buttonCancelDownload_Click(object sender, EventArgs e)

@@ -599,7 +599,7 @@ namespace FlashUtilityTool
                 // call the flash function in the dlls
                 Module1.g_errorcodes = Module1.nk(obj,portnumber, Form1.s_nBaudrate, Form1.s_strMocfPath, Form1.intrface, Form1.s_strParity, Form1.s_strStopbits, Form1.s_strDatabits, Form1.s_strFlowControl);
                 LogData("Flashing status" + Module1.g_errorcodes);
-                // Skipped if the call above throws, in which case g_bFlash keeps its value.
+                // The catch below clears it as well if the call above throws.
                 Module1.g_bFlash = false;
 
             }
@@ -607,12 +607,15 @@ namespace FlashUtilityTool
             {
                 _pException1 = e;
                 LogData("Exception in serial flash" + _pException1.Message.ToString());
+                Module1.g_bFlash = false;
             }
             // This block runs whether or not the call above threw. Controls are re-enabled first
             // and the status text is written second, so the white background reset in
             // EnableControlsAfterFlash does not hide the result.
             try
             {
+                // The status thread ends on the cleared flag; its last tick lands before the result.
+                m_pCommandThread1.Join();
                 Enablectrls();
 
                 StatusUpdate();
