@@ -219,13 +219,13 @@ public class FlashUtilityToolTests : IDisposable
 	}
 
 	[Fact]
-	public void GetInterfaceIsUsbHidOnlyForTheUsbButton()
+	public void GetInterfaceIsUsbHidForTheUsbAndHidButtons()
 	{
 		Assert.Equal(0, form.GetInterface());
 		Control<RadioButton>("m_pRdbUsb").Checked = true;
 		Assert.Equal(1, form.GetInterface());
 		Control<RadioButton>("m_pRdbHid").Checked = true;
-		Assert.Equal(0, form.GetInterface());
+		Assert.Equal(1, form.GetInterface());
 		Control<RadioButton>("m_pRdbRs232").Checked = true;
 		Assert.Equal(0, form.GetInterface());
 	}

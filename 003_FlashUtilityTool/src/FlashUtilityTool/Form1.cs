@@ -921,14 +921,14 @@ namespace FlashUtilityTool
         public int GetInterface()
         {
 
-            // Only two values come out. A checked USB button gives INTERFACE_USB_HID, and every
-            // other state, including no selection, gives INTERFACE_RS232.
+            // Only two values come out. A checked USB or HID button gives INTERFACE_USB_HID, and
+            // every other state, including no selection, gives INTERFACE_RS232.
             bool flag = true;
             if (m_pRdbRs232.Checked == flag)
             {
                 return (int)Interface_Type.INTERFACE_RS232;
             }
-            if (m_pRdbUsb.Checked == flag)
+            if (m_pRdbUsb.Checked == flag || m_pRdbHid.Checked == flag)
             {
                 return (int)Interface_Type.INTERFACE_USB_HID;
             }
