@@ -660,21 +660,20 @@ internal partial class Module1
 	{
 		try
 		{
-			// The directory is created if needed, but the text is appended to a fixed file in the
-			// drive root.
+			// The directory is created if needed, and the text is appended to a fixed file in it.
 			string text = "d:\\logs";
 			if (!Directory.Exists(text))
 			{
 				Directory.CreateDirectory(text);
 			}
-			StreamWriter streamWriter = File.AppendText("d:\\log.txt");
+			StreamWriter streamWriter = File.AppendText(text + "\\log.txt");
 			streamWriter.WriteLine(str);
 			streamWriter.Close();
 		}
 		catch (Exception ex)
 		{
-			// MessageBox.Show takes the text first, so the exception message becomes the caption.
-			MessageBox.Show("Exception in file", ex.Message.ToString());
+			// MessageBox.Show takes the text first, then the caption.
+			MessageBox.Show(ex.Message.ToString(), "Exception in file");
 		}
 	}
 
@@ -808,6 +807,7 @@ internal partial class Module1
 					}
 				}
 			}
+			registryKey.Close();
 		}
 		// An empty string is returned when the key or the value is absent.
 		return result.ToString();
