@@ -69,6 +69,9 @@ namespace XtendedMenu
 			e.Graphics.DrawLine( aPen1, leftX + 4, topY + 2,  leftX +4, topY + 5 );
 			e.Graphics.DrawLine( aPen1, leftX + 5, topY + 1,  leftX +5, topY + 4 );
 			e.Graphics.DrawLine( aPen1, leftX + 6, topY ,     leftX +6, topY + 3 );			
+			aPen1.Dispose();
+			aPen2.Dispose();
+			aPen3.Dispose();
 		}
 		public Bitmap	 	VxBitmap
 		{
