@@ -1,4 +1,4 @@
-using b;
+using CrtImplementationDetails;
 using System;
 using System.Diagnostics;
 using System.Reflection;
@@ -11,31 +11,31 @@ using System.Threading;
 internal partial class CommunicationLib
 {
 	[FixedAddressValueType]
-	internal static int ag;
+	internal static int ExitHookRegistered;
 
 	[FixedAddressValueType]
-	internal static Progress.State aj;
+	internal static Progress.State RegistrationState;
 
 	[FixedAddressValueType]
-	internal static Progress.State am;
+	internal static Progress.State UnloadState;
 
 	[FixedAddressValueType]
-	internal static int w;
+	internal static int ExitGuardFlag;
 
 	[FixedAddressValueType]
-	internal static Progress.State z;
+	internal static Progress.State LoadState;
 
 	[FixedAddressValueType]
-	internal static bool ab;
+	internal static bool CleanupDone;
 
 	[FixedAddressValueType]
-	internal static Progress.State ae;
+	internal static Progress.State ExitState;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
 
 	[FixedAddressValueType]
-	internal static g az;
+	internal static HandleSlot ObjectHandleSlot;
 
 	[FixedAddressValueType]
 	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
@@ -64,27 +64,27 @@ internal partial class CommunicationLib
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ThrowModuleLoadException")]
-	public static extern void ey(string p0, Exception p1);
+	public static extern void ThrowModuleLoadException(string p0, Exception p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ThrowModuleLoadException")]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern void ey(string p0);
+	public static extern void ThrowModuleLoadException(string p0);
 
 	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "InvokeNativeHelper")]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern void ez();
+	public static extern void InvokeNativeHelper();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ThrowNestedModuleLoadException")]
-	public static extern void fa(Exception p0, Exception p1);
+	public static extern void ThrowNestedModuleLoadException(Exception p0, Exception p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "AddUnloadHandler")]
-	public static extern void fb(EventHandler p0);
+	public static extern void AddUnloadHandler(EventHandler p0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "_cexit")]
@@ -302,140 +302,140 @@ internal partial class CommunicationLib
 	public static extern unsafe byte HidD_GetPreparsedData(void* p0, _HIDP_PREPARSED_DATA** p1);
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool bv()
+	internal static bool IsNativeStateUnset()
 	{
 		// True once the native entry point reason was never set (MaxValue), a managed initialiser
 		// already ran, or the load reason is neither attach (1) nor detach (0).
 		return CommunicationLib.__native_dllmain_reason == uint.MaxValue || CommunicationLib.__native_vcclrit_reason != uint.MaxValue || (CommunicationLib.__native_dllmain_reason != 1U && CommunicationLib.__native_dllmain_reason != 0U);
 	}
 
-	internal unsafe static int bw(void* cookie)
+	internal unsafe static int KeepCookieAlive(void* cookie)
 	{
 		GC.KeepAlive(int.MaxValue);
 		return 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool ca()
+	internal static bool ShouldRunStartup()
 	{
-		return (CommunicationLib.bx() && !CommunicationLib.ao) || (CommunicationLib.bz() && !CommunicationLib.aq &&
+		return (CommunicationLib.HasPerProcess() && !CommunicationLib.InitializedPerProcess) || (CommunicationLib.HasNative() && !CommunicationLib.InitializedNative &&
 			   CommunicationLib.__native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
-	internal static void cc()
+	internal static void ResetExitHook()
 	{
-		CommunicationLib.ag = 0;
+		CommunicationLib.ExitHookRegistered = 0;
 	}
 
-	internal static void cd()
+	internal static void ResetExitGuard()
 	{
-		CommunicationLib.w = 0;
+		CommunicationLib.ExitGuardFlag = 0;
 	}
 
-	internal static void ce()
+	internal static void ResetCleanupFlag()
 	{
-		CommunicationLib.ab = false;
+		CommunicationLib.CleanupDone = false;
 	}
 
-	internal static void cf()
+	internal static void ResetRegistrationState()
 	{
-		CommunicationLib.aj = (Progress.State)0;
+		CommunicationLib.RegistrationState = Progress.State.Uninitialized;
 	}
 
-	internal static void cg()
+	internal static void ResetExitState()
 	{
-		CommunicationLib.ae = (Progress.State)0;
+		CommunicationLib.ExitState = Progress.State.Uninitialized;
 	}
 
-	internal static void ch()
+	internal static void ResetUnloadState()
 	{
-		CommunicationLib.am = (Progress.State)0;
+		CommunicationLib.UnloadState = Progress.State.Uninitialized;
 	}
 
-	internal static void ci()
+	internal static void ResetLoadState()
 	{
-		CommunicationLib.z = (Progress.State)0;
+		CommunicationLib.LoadState = Progress.State.Uninitialized;
 	}
 
-	internal unsafe static void ck(LanguageSupport* p)
+	internal unsafe static void ReportAppDomainInitFailure(LanguageSupport* p)
 	{
-		CommunicationLib.da((c*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		CommunicationLib.cb();
+		CommunicationLib.SetHandleTarget((HandleCell*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		CommunicationLib.InitializeDefaultAppDomain();
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void co(LanguageSupport* p)
+	internal unsafe static void ReportUnloadRegistrationFailure(LanguageSupport* p)
 	{
-		CommunicationLib.da((c*)p, "The C++ module failed to load during registration for the unload events.\n");
-		CommunicationLib.fb(CommunicationLib.ct);
+		CommunicationLib.SetHandleTarget((HandleCell*)p, "The C++ module failed to load during registration for the unload events.\n");
+		CommunicationLib.AddUnloadHandler(CommunicationLib.OnAppDomainUnload);
 	}
 
-	internal static void cq()
+	internal static void InvokeAppExitCallback()
 	{
 		CommunicationLib._app_exit_callback();
 	}
 
-	internal unsafe static int cr(void* cookie)
+	internal unsafe static int RunExitCleanup(void* cookie)
 	{
 		CommunicationLib._exit_callback();
-		CommunicationLib.ao = false;
-		if (CommunicationLib.av)
+		CommunicationLib.InitializedPerProcess = false;
+		if (CommunicationLib.InitializedNativeCrt)
 		{
 			CommunicationLib._cexit();
 			CommunicationLib.__native_startup_state = __enative_startup_state.__uninitialized;
-			CommunicationLib.av = false;
+			CommunicationLib.InitializedNativeCrt = false;
 		}
-		CommunicationLib.aq = false;
+		CommunicationLib.InitializedNative = false;
 		return 0;
 	}
 
 	[PrePrepareMethod]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static void ct(object source, EventArgs arguments)
+	internal static void OnAppDomainUnload(object source, EventArgs arguments)
 	{
-		// ag must be set and the swap on w ensures the unload work runs only once even if several
-		// events fire.
-		if (CommunicationLib.ag != 0 && Interlocked.Exchange(ref CommunicationLib.w, 1) == 0)
+		// ExitHookRegistered must be set and the swap on ExitGuardFlag ensures the unload work runs
+		// only once even if several events fire.
+		if (CommunicationLib.ExitHookRegistered != 0 && Interlocked.Exchange(ref CommunicationLib.ExitGuardFlag, 1) == 0)
 		{
-			// Only the caller that drops the reference count to zero runs the final cleanup in cs,
-			// after cq.
-			bool flag = Interlocked.Decrement(ref CommunicationLib.ar) == 0;
-			CommunicationLib.cq();
+			// Only the caller that drops the reference count to zero runs the final cleanup in
+			// UninitializeDefaultDomain, after InvokeAppExitCallback.
+			bool flag = Interlocked.Decrement(ref CommunicationLib.LoadCount) == 0;
+			CommunicationLib.InvokeAppExitCallback();
 			if (flag)
 			{
-				CommunicationLib.cs();
+				CommunicationLib.UninitializeDefaultDomain();
 			}
 		}
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal unsafe static void cu(LanguageSupport* p, Exception innerException)
+	internal unsafe static void CleanupAfterFailure(LanguageSupport* p, Exception innerException)
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref CommunicationLib.ar) == 0;
-			CommunicationLib.cq();
+			bool flag = Interlocked.Decrement(ref CommunicationLib.LoadCount) == 0;
+			CommunicationLib.InvokeAppExitCallback();
 			if (flag)
 			{
-				CommunicationLib.cs();
+				CommunicationLib.UninitializeDefaultDomain();
 			}
 		}
 		catch (Exception ex)
 		{
-			CommunicationLib.fa(innerException, ex);
+			CommunicationLib.ThrowNestedModuleLoadException(innerException, ex);
 		}
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal unsafe static void cv(LanguageSupport* p)
+	internal unsafe static void TryInitialize(LanguageSupport* p)
 	{
 		bool flag = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			CommunicationLib.da((c*)p, "The C++ module failed to load.\n");
+			CommunicationLib.SetHandleTarget((HandleCell*)p, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -443,36 +443,36 @@ internal partial class CommunicationLib
 			finally
 			{
 				// The count is raised inside a finally block so an interrupt cannot leave it
-				// unbalanced; flag records whether cu must undo it.
-				Interlocked.Increment(ref CommunicationLib.ar);
+				// unbalanced; flag records whether CleanupAfterFailure must undo it.
+				Interlocked.Increment(ref CommunicationLib.LoadCount);
 				flag = true;
 			}
 
-			CommunicationLib.cp(p);
+			CommunicationLib.InitializeLanguageSupport(p);
 		}
 		catch (Exception innerException)
 		{
 			if (flag)
 			{
-				CommunicationLib.cu(p, innerException);
+				CommunicationLib.CleanupAfterFailure(p, innerException);
 			}
-			CommunicationLib.ey(CommunicationLib.db((c*)p), innerException);
+			CommunicationLib.ThrowModuleLoadException(CommunicationLib.GetHandleTarget((HandleCell*)p), innerException);
 		}
 	}
 
-	internal unsafe static LanguageSupport* cw(LanguageSupport* p)
+	internal unsafe static LanguageSupport* AllocateLanguageSupport(LanguageSupport* p)
 	{
-		CommunicationLib.cy((c*)p);
+		CommunicationLib.AllocGCHandle((HandleCell*)p);
 		return p;
 	}
 
-	internal unsafe static void cx(LanguageSupport* p)
+	internal unsafe static void FreeLanguageSupport(LanguageSupport* p)
 	{
-		CommunicationLib.cz((c*)p);
+		CommunicationLib.FreeGCHandle((HandleCell*)p);
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static c* cy(c* p)
+	internal unsafe static HandleCell* AllocGCHandle(HandleCell* p)
 	{
 		// The handle slot is 32-bit, so this storage only holds handles on a 32-bit process.
 		IntPtr value = (IntPtr)GCHandle.Alloc(null);
@@ -481,7 +481,7 @@ internal partial class CommunicationLib
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void cz(c* p)
+	internal unsafe static void FreeGCHandle(HandleCell* p)
 	{
 		IntPtr value = new IntPtr(*(int*)p);
 		GCHandle gchandle = (GCHandle)value;
@@ -490,7 +490,7 @@ internal partial class CommunicationLib
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static c* da(c* p, string value)
+	internal unsafe static HandleCell* SetHandleTarget(HandleCell* p, string value)
 	{
 		IntPtr value2 = new IntPtr(*(int*)p);
 		GCHandle gchandle = (GCHandle)value2;
@@ -498,27 +498,27 @@ internal partial class CommunicationLib
 		return p;
 	}
 
-	internal unsafe static string db(c* p)
+	internal unsafe static string GetHandleTarget(HandleCell* p)
 	{
 		IntPtr value = new IntPtr(*(int*)p);
 		GCHandle gchandle = (GCHandle)value;
 		return (string)gchandle.Target;
 	}
 
-	internal unsafe static void de()
+	internal unsafe static void RegisterAtExitAppDomain()
 	{
-		CommunicationLib._atexit_m_appdomain(&CommunicationLib.df);
+		CommunicationLib._atexit_m_appdomain(&CommunicationLib.OnAppDomainExit);
 	}
 
 	[DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool di()
+	internal static bool EnsureAtExitTable()
 	{
-		if (!CommunicationLib.dd())
+		if (!CommunicationLib.IsAtExitTableReady())
 		{
-			CommunicationLib.dc();
+			CommunicationLib.InitializeAtExitTable();
 		}
-		return CommunicationLib.dd();
+		return CommunicationLib.IsAtExitTableReady();
 	}
 
 	[DebuggerStepThrough]
@@ -526,13 +526,13 @@ internal partial class CommunicationLib
 	{
 		bool flag = true;
 		int result = 0;
-		if (CommunicationLib.di() == flag)
+		if (CommunicationLib.EnsureAtExitTable() == flag)
 		{
 			// 128 bytes holds 32 four-byte function pointers, matching the list size set to 32.
 			IntPtr value = Marshal.AllocHGlobal(128);
-			CommunicationLib.bd = (delegate*<void>*)value.ToPointer();
-			CommunicationLib.bc = CommunicationLib.bd;
-			CommunicationLib.bb = 32U;
+			CommunicationLib.__onexitbegin_m = (delegate*<void>*)value.ToPointer();
+			CommunicationLib.__onexitend_m = CommunicationLib.__onexitbegin_m;
+			CommunicationLib.__exit_list_size = 32U;
 			result = 1;
 		}
 		return result;
@@ -542,7 +542,7 @@ internal partial class CommunicationLib
 	internal unsafe static int _initatexit_app_domain()
 	{
 		bool flag = true;
-		if (CommunicationLib.di() == flag)
+		if (CommunicationLib.EnsureAtExitTable() == flag)
 		{
 			IntPtr value = Marshal.AllocHGlobal(128);
 			CommunicationLib.__onexitbegin_app_domain = (delegate*<void>*)value.ToPointer();
@@ -553,7 +553,7 @@ internal partial class CommunicationLib
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static ValueType dl(g* p)
+	internal unsafe static ValueType LoadObjectHandle(HandleSlot* p)
 	{
 		uint num = (uint)(*(int*)p);
 		if (num != 0U)
@@ -565,15 +565,15 @@ internal partial class CommunicationLib
 	}
 
 	[DebuggerStepThrough]
-	internal static ModuleHandle dn()
+	internal static ModuleHandle GetThisModuleHandle()
 	{
 		return typeof(ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static delegate*<void*> dp(delegate*<void*> methodToken)
+	internal unsafe static delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
 	{
-		IntPtr functionPointer = CommunicationLib.dn().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
+		IntPtr functionPointer = CommunicationLib.GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
 		return (delegate*<void*>)functionPointer.ToPointer();
 	}
 

@@ -1,4 +1,4 @@
-using b;
+using CrtImplementationDetails;
 using FlashUtilityTool;
 using Microsoft.VisualC;
 using Microsoft.Win32;
@@ -344,7 +344,7 @@ internal partial class Module1
 		int num;
 		// Startup runs when either condition holds with its matching flag still clear. The second
 		// path also requires the native startup state to be uninitialized.
-		if ((ki() && !fh) || (kj() && !fj && __native_startup_state == __enative_startup_state.__uninitialized))
+		if ((HasPerProcess() && !InitializedPerProcess) || (HasNative() && !InitializedNative && __native_startup_state == __enative_startup_state.__uninitialized))
 		{
 			num = 1;
 		}
@@ -358,7 +358,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInitialized()
 	{
-		return fi;
+		return Initialized;
 	}
 
 	internal static void ResetExitHook()
@@ -399,7 +399,7 @@ internal partial class Module1
 	internal unsafe static void ReportAppDomainInitFailure(LanguageSupport* e)
 	{
 		SetHandleTarget((HandleCell*)e, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		km();
+		InitializeDefaultAppDomain();
 	}
 
 	[DebuggerStepThrough]
@@ -415,20 +415,20 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// _cexit runs only when fs is set. Resetting the startup state to uninitialized and clearing
-	/// fs lets a later startup run again.
+	/// _cexit runs only when InitializedNativeCrt is set. Resetting the startup state to
+	/// uninitialized and clearing InitializedNativeCrt lets a later startup run again.
 	/// </summary>
 	internal unsafe static int RunExitCleanup(void* cookie)
 	{
 		_exit_callback();
-		fh = false;
-		if (fs)
+		InitializedPerProcess = false;
+		if (InitializedNativeCrt)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			fs = false;
+			InitializedNativeCrt = false;
 		}
-		fj = false;
+		InitializedNative = false;
 		return 0;
 	}
 
@@ -440,12 +440,12 @@ internal partial class Module1
 		// through, and only if the hook was registered.
 		if (ExitHookRegistered != 0 && Interlocked.Exchange(ref ExitGuardFlag, 1) == 0)
 		{
-			// fk counts module loads; only the last one to unload calls ld().
-			bool flag = Interlocked.Decrement(ref fk) == 0;
+			// LoadCount counts module loads; only the last one to unload calls UninitializeDefaultDomain().
+			bool flag = Interlocked.Decrement(ref LoadCount) == 0;
 			_app_exit_callback();
 			if (flag)
 			{
-				ld();
+				UninitializeDefaultDomain();
 			}
 		}
 	}
@@ -456,12 +456,12 @@ internal partial class Module1
 	{
 		try
 		{
-			// Decrement first; ld() runs only when this was the last load.
-			bool num = ((Interlocked.Decrement(ref fk) == 0) ? 1u : 0u) != 0;
+			// Decrement first; UninitializeDefaultDomain() runs only when this was the last load.
+			bool num = ((Interlocked.Decrement(ref LoadCount) == 0) ? 1u : 0u) != 0;
 			InvokeAppExitCallback();
 			if (num)
 			{
-				ld();
+				UninitializeDefaultDomain();
 			}
 		}
 		catch (Exception serializationException)
@@ -497,16 +497,16 @@ internal partial class Module1
 			}
 			finally
 			{
-				Interlocked.Increment(ref fk);
+				Interlocked.Increment(ref LoadCount);
 				flag = true;
 			}
-			la(e);
+			InitializeLanguageSupport(e);
 		}
 		catch (Exception exception)
 		{
 			if (flag)
 			{
-				// Undoes the fk increment and runs the exit callback before the load exception is
+				// Undoes the LoadCount increment and runs the exit callback before the load exception is
 				// raised.
 				CleanupAfterFailure(e, exception);
 			}
@@ -574,18 +574,18 @@ internal partial class Module1
 
 	internal unsafe static void RegisterAtExitAppDomain()
 	{
-		_atexit_m_appdomain(&lt);
+		_atexit_m_appdomain(&OnAppDomainExit);
 	}
 
 	[DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool EnsureAtExitTable()
 	{
-		if (!lp())
+		if (!IsAtExitTableReady())
 		{
-			lo();
+			InitializeAtExitTable();
 		}
-		return lp();
+		return IsAtExitTableReady();
 	}
 
 	[DebuggerStepThrough]
@@ -598,9 +598,9 @@ internal partial class Module1
 			// 128 bytes holds 32 four-byte function pointers, which matches the size of 32. Begin
 			// equal to end means the list is empty.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			ga = (delegate*<void>*)intPtr.ToPointer();
-			fz = ga;
-			fy = 32u;
+			__onexitbegin_m = (delegate*<void>*)intPtr.ToPointer();
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;
@@ -625,7 +625,7 @@ internal partial class Module1
 	internal unsafe static void StoreObjectHandle(HandleSlot* e, object value)
 	{
 		*(int*)e = 0;
-		mb(e, value);
+		AssignObjectHandle(e, value);
 	}
 
 	[DebuggerStepThrough]

@@ -12,7 +12,7 @@ internal struct _EXCEPTION_POINTERS
 {
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	internal class Progress
 	{
@@ -32,12 +32,12 @@ namespace b
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	internal struct c
+	internal struct HandleCell
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	internal struct g
+	internal struct HandleSlot
 	{
 	}
 }
