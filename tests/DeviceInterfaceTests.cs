@@ -55,13 +55,14 @@ public unsafe class DeviceInterfaceTests
 		bool ok;
 		Assert.Equal("\\\\.\\COM5", Path(link, 64, out ok));
 		Assert.True(ok);
-		// ea's buffer checks: the path and its terminator must fit, else the buffer is left empty.
+		// CopyDevicePath's buffer checks: the path and its terminator must fit, else the buffer is
+		// left empty.
 		Assert.Equal("\\\\.\\COM5", Path(link, 9, out ok));
 		Assert.Equal("", Path(link, 8, out ok));
 		Assert.True(ok);
 		Assert.Equal("x", Path(link, 0, out ok));
 
-		// eg's reset: closed, the link neither answers nor gives a path, and opens again.
+		// ResetLink: closed, the link neither answers nor gives a path, and opens again.
 		link.Close();
 		Assert.Equal("x", Path(link, 64, out ok));
 		Assert.False(ok);
@@ -91,7 +92,7 @@ public unsafe class DeviceInterfaceTests
 	{
 		IDeviceInterface link = IDeviceInterface.CreateInterface(1);
 		int n;
-		// eu: a missing handle gives -2.
+		// ReadWithTimeout: a missing handle gives -2.
 		Receive(link, out n);
 		Assert.Equal(-2, n);
 		Assert.True(link.FindDevice());

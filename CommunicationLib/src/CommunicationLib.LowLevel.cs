@@ -13,16 +13,16 @@ public unsafe struct HSMLLIO
 	private void* m_pInternal;
 
 	/// <summary>
-	/// The open device's path into wchPath (nSize characters). ea copies it one byte a
-	/// character; the bytes are then widened in place from the end. When ea refuses, the buffer
-	/// is left an empty string.
+	/// The open device's path into wchPath (nSize characters). CopyDevicePath copies it one byte a
+	/// character; the bytes are then widened in place from the end. When CopyDevicePath refuses,
+	/// the buffer is left an empty string.
 	/// </summary>
 	internal void GetDevicePath(char* wchPath, uint nSize)
 	{
 		fixed (HSMLLIO* p = &this)
 		{
 			sbyte* pNarrow = (sbyte*)wchPath;
-			if (CommunicationLib.ea(p, pNarrow, nSize) == 0)
+			if (CommunicationLib.CopyDevicePath(p, pNarrow, nSize) == 0)
 			{
 				int n = 0;
 				while (pNarrow[n] != 0)
@@ -57,17 +57,17 @@ internal unsafe struct HSMLLIO_internal
 	{
 		fixed (HSMLLIO_internal* p = &this)
 		{
-			CommunicationLib.ed(p);
+			CommunicationLib.ConstructHSMLLIOInternal(p);
 		}
 	}
 }
 
 internal partial class CommunicationLib
 {
-	internal unsafe static HSMLLIO_internal* ed(HSMLLIO_internal* pI)
+	internal unsafe static HSMLLIO_internal* ConstructHSMLLIOInternal(HSMLLIO_internal* pI)
 	{
 		// Every byte starts at zero; the link state and the handle slots then take -1, "none",
-		// as eg and ek leave them.
+		// as ResetLink and CloseHandles leave them.
 		for (int i = 0; i < 10484; i += 4)
 		{
 			*(int*)((byte*)pI + i) = 0;
@@ -80,18 +80,18 @@ internal partial class CommunicationLib
 		return pI;
 	}
 
-	internal unsafe static int ee(HSMLLIO_internal* pI)
+	internal unsafe static int CancelAndCloseHandles(HSMLLIO_internal* pI)
 	{
-		// A HID read still pending is cancelled before ek closes the handles.
+		// A HID read still pending is cancelled before CloseHandles closes the handles.
 		uint num = (uint)(*(int*)((byte*)pI + 140));
 		if (num != uint.MaxValue)
 		{
 			CommunicationLib.CancelIo((void*)num);
 		}
-		return CommunicationLib.ek(pI);
+		return CommunicationLib.CloseHandles(pI);
 	}
 
-	internal unsafe static int eq(HSMLLIO_internal* p, int mode)
+	internal unsafe static int ApplyFlowControl(HSMLLIO_internal* p, int mode)
 	{
 		// mode is the RTS control to run with CTS flow control (2, handshake); 0 turns flow
 		// control off and leaves RTS on.
@@ -113,7 +113,7 @@ internal partial class CommunicationLib
 		return CommunicationLib.SetCommState(hCom, &dcb) != 0 ? 0 : -1;
 	}
 
-	internal unsafe static int et(HSMLLIO_internal* pI, byte* pBuf, uint nbytes, uint timeout_mSecs)
+	internal unsafe static int ReadReport(HSMLLIO_internal* pI, byte* pBuf, uint nbytes, uint timeout_mSecs)
 	{
 		void* hRead = (void*)(uint)(*(int*)((byte*)pI + 140));
 		void* hEvent = (void*)(uint)(*(int*)((byte*)pI + 132));
@@ -129,8 +129,8 @@ internal partial class CommunicationLib
 			{
 				return -1;
 			}
-			// No report in time: the read is cancelled and nothing counted; eu keeps its own
-			// deadline.
+			// No report in time: the read is cancelled and nothing counted; ReadWithTimeout keeps
+			// its own deadline.
 			if (CommunicationLib.WaitForSingleObject(hEvent, timeout_mSecs) != 0U)
 			{
 				CommunicationLib.CancelIo(hRead);

@@ -577,7 +577,7 @@ internal partial class CommunicationLib
 		return (delegate*<void*>)functionPointer.ToPointer();
 	}
 
-	internal unsafe static HSMLLIO* dr(HSMLLIO* p)
+	internal unsafe static HSMLLIO* ConstructHSMLLIO(HSMLLIO* p)
 	{
 		// The buffer is 10484 bytes; every offset used in this file, up to 10480 plus 4, must stay
 		// inside it.
@@ -588,7 +588,7 @@ internal partial class CommunicationLib
 		{
 			if (ptr != null)
 			{
-				value = CommunicationLib.ed(ptr);
+				value = CommunicationLib.ConstructHSMLLIOInternal(ptr);
 				flag = true;
 			}
 			else
@@ -599,8 +599,8 @@ internal partial class CommunicationLib
 		}
 		finally
 		{
-			// If ed throws, the raw allocation is freed here; on success ownership passes to the
-			// caller through the pointer written into p.
+			// If ConstructHSMLLIOInternal throws, the raw allocation is freed here; on success
+			// ownership passes to the caller through the pointer written into p.
 			if (!flag)
 			{
 				CommunicationLib.delete((void*)ptr);
@@ -611,7 +611,7 @@ internal partial class CommunicationLib
 		return p;
 	}
 
-	internal unsafe static int ea(HSMLLIO* p, sbyte* pBuffer, uint buflen)
+	internal unsafe static int CopyDevicePath(HSMLLIO* p, sbyte* pBuffer, uint buflen)
 	{
 		HSMLLIO_internal* ptr = *(HSMLLIO_internal**)p;
 		if (pBuffer == null)
@@ -625,8 +625,8 @@ internal partial class CommunicationLib
 			return -1;
 		}
 		*pBuffer = 0;
-		// The flag at offset 10468 gates every public call here; eg clears it, so a closed or
-		// never-opened instance returns -1 after the buffer has already been set to an empty
+		// The flag at offset 10468 gates every public call here; ResetLink clears it, so a closed
+		// or never-opened instance returns -1 after the buffer has already been set to an empty
 		// string.
 		if (*(int*)((byte*)ptr + 10468) == 0)
 		{
@@ -661,7 +661,7 @@ internal partial class CommunicationLib
 		return 0;
 	}
 
-	internal unsafe static int ec(HSMLLIO* p, int enabled)
+	internal unsafe static int SetFlowControl(HSMLLIO* p, int enabled)
 	{
 		HSMLLIO_internal* ptr = *(HSMLLIO_internal**)p;
 		if (*(int*)((byte*)ptr + 10468) == 0)
@@ -681,7 +681,7 @@ internal partial class CommunicationLib
 			return 0;
 		}
 		int num;
-		// Any nonzero input is narrowed to 1, so ew only ever sees 0 or 1.
+		// Any nonzero input is narrowed to 1, so SwitchFlowControl only ever sees 0 or 1.
 		if (enabled == 0)
 		{
 			num = 0;
@@ -692,16 +692,16 @@ internal partial class CommunicationLib
 		}
 
 		int newvalue = num;
-		return CommunicationLib.ew(ptr, newvalue);
+		return CommunicationLib.SwitchFlowControl(ptr, newvalue);
 	}
 
-	internal unsafe static int eg(HSMLLIO_internal* pI)
+	internal unsafe static int ResetLink(HSMLLIO_internal* pI)
 	{
-		// Offset 32 is set to -1 below, so a second call still reaches ee; ee must therefore
-		// tolerate being run on an already reset instance.
+		// Offset 32 is set to -1 below, so a second call still reaches CancelAndCloseHandles;
+		// CancelAndCloseHandles must therefore tolerate being run on an already reset instance.
 		if (*(int*)((byte*)pI + 32) != 0)
 		{
-			CommunicationLib.ee(pI);
+			CommunicationLib.CancelAndCloseHandles(pI);
 		}
 		*(int*)((byte*)pI + 32) = -1;
 		*(int*)((byte*)pI + 10464) = 0;
@@ -713,7 +713,7 @@ internal partial class CommunicationLib
 		return 0;
 	}
 
-	internal unsafe static int ek(HSMLLIO_internal* pI)
+	internal unsafe static int CloseHandles(HSMLLIO_internal* pI)
 	{
 		// Each handle slot uses -1 as "none"; the slot is reset to -1 even when it was already
 		// empty, so calling this twice never closes the same handle twice.
@@ -750,7 +750,7 @@ internal partial class CommunicationLib
 		return 0;
 	}
 
-	internal unsafe static int eu(HSMLLIO_internal* pI, byte* pBuf, uint nbytes, uint timeout_mSecs)
+	internal unsafe static int ReadWithTimeout(HSMLLIO_internal* pI, byte* pBuf, uint nbytes, uint timeout_mSecs)
 	{
 		// A missing handle at offset 140 gives -2, the same code as a device-gone error, so
 		// callers cannot tell a closed port from an unplugged one.
@@ -769,7 +769,7 @@ internal partial class CommunicationLib
 			{
 				num2 = 56U;
 			}
-			int num3 = CommunicationLib.et(pI, pBuf, num2, timeout_mSecs);
+			int num3 = CommunicationLib.ReadReport(pI, pBuf, num2, timeout_mSecs);
 			// Only a positive count advances the buffer; zero or negative results fall through to
 			// the error and timeout checks.
 			if (num3 > 0)
@@ -803,7 +803,7 @@ internal partial class CommunicationLib
 		return num;
 	}
 
-	internal unsafe static int ew(HSMLLIO_internal* p, int newvalue)
+	internal unsafe static int SwitchFlowControl(HSMLLIO_internal* p, int newvalue)
 	{
 		// With no open handle at offset 128 the value is only stored, to be applied when the port
 		// is later configured.
@@ -812,8 +812,8 @@ internal partial class CommunicationLib
 			*(int*)((byte*)p + 56) = newvalue;
 			return 0;
 		}
-		// The value at offset 44 is what eq applies when enabling; zero means there is nothing to
-		// drive, so the new value is not stored.
+		// The value at offset 44 is what ApplyFlowControl applies when enabling; zero means there
+		// is nothing to drive, so the new value is not stored.
 		int num = *(int*)((byte*)p + 44);
 		if (num == 0)
 		{
@@ -824,11 +824,11 @@ internal partial class CommunicationLib
 		if (newvalue != 0)
 		{
 			// Enabling applies the value from offset 44; disabling applies 0.
-			result = CommunicationLib.eq(p, num);
+			result = CommunicationLib.ApplyFlowControl(p, num);
 		}
 		else
 		{
-			result = CommunicationLib.eq(p, 0);
+			result = CommunicationLib.ApplyFlowControl(p, 0);
 		}
 		return result;
 	}

@@ -26,7 +26,7 @@ namespace DeviceInterface
     {
         public RS232InterfaceImp()
         {
-            m_pInterface = CommunicationLib.dr((HSMLLIO*)Helpers.SafeHelper.CreateNativeCObject(sizeof(HSMLLIO)));
+            m_pInterface = CommunicationLib.ConstructHSMLLIO((HSMLLIO*)Helpers.SafeHelper.CreateNativeCObject(sizeof(HSMLLIO)));
             m_bOpened = false;
         }
 
@@ -79,9 +79,9 @@ namespace DeviceInterface
             *(int*)((byte*)pI + 4) = 2;
             *(int*)((byte*)pI + 32) = 1;
             *(int*)((byte*)pI + 10468) = 1;
-            // RTS/CTS handshake is the flow control line setting that ec switches.
+            // RTS/CTS handshake is the flow control line setting that SetFlowControl switches.
             *(int*)((byte*)pI + 44) = 2;
-            CommunicationLib.ec(m_pInterface, nFlowControl);
+            CommunicationLib.SetFlowControl(m_pInterface, nFlowControl);
             m_bOpened = true;
             return true;
         }
@@ -119,7 +119,7 @@ namespace DeviceInterface
 
         public override void Close()
         {
-            CommunicationLib.eg(Internal);
+            CommunicationLib.ResetLink(Internal);
             m_bOpened = false;
         }
 

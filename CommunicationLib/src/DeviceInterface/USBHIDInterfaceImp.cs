@@ -89,7 +89,7 @@ namespace DeviceInterface
             *(int*)((byte*)pI + 32) = 1;
             if (hRead == (void*)-1 || hWrite == (void*)-1)
             {
-                CommunicationLib.eg(pI);
+                CommunicationLib.ResetLink(pI);
                 return false;
             }
             *(int*)((byte*)pI + 10468) = 1;
@@ -145,12 +145,12 @@ namespace DeviceInterface
         }
 
         /// <summary>
-        /// Fills arrData with up to 1024 bytes read within 500 ms, through eu: the count, -1 when
-        /// nothing came, -2 when the device is gone or was never opened.
+        /// Fills arrData with up to 1024 bytes read within 500 ms, through ReadWithTimeout: the
+        /// count, -1 when nothing came, -2 when the device is gone or was never opened.
         /// </summary>
         public override Int32 Read(Byte* arrData)
         {
-            return CommunicationLib.eu(Internal, arrData, 1024U, 500U);
+            return CommunicationLib.ReadWithTimeout(Internal, arrData, 1024U, 500U);
         }
     }
 }
