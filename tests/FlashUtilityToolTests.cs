@@ -11,8 +11,8 @@ using FlashUtilityTool;
 using Xunit;
 
 /// <summary>
-/// The window's jobs through Form1's own handlers and threads, on the loopback (COM5) or on COM9
-/// with no device; the console flash through the program itself.
+/// What the window does, through Form1's own handlers and threads, on the loopback (COM5) or on
+/// COM9 with no device; the console flash through the program itself.
 /// </summary>
 [Collection("loopback")]
 public class FlashUtilityToolTests : IDisposable
@@ -99,7 +99,7 @@ public class FlashUtilityToolTests : IDisposable
 		Control<CheckBox>("m_pChklogs").Checked = logs;
 		SelectPort(port);
 		Click("m_buttonFlash_Click");
-		Pump(() => Done("m_pCommandThread", "m_pCommandThread1"));
+		Pump(() => Done("m_FlashThread", "m_FlashStatusThread"));
 	}
 
 	private void Recover(int port)
@@ -145,7 +145,7 @@ public class FlashUtilityToolTests : IDisposable
 		Click("m_buttonFlash_Click");
 		Pump(() => Progress > 0U);
 		Click("m_buttonCancelDownload_Click");
-		Pump(() => Done("m_pCommandThread", "m_pCommandThread1"));
+		Pump(() => Done("m_FlashThread", "m_FlashStatusThread"));
 		Assert.Equal("FLASHING CANCELLED", Status);
 		Assert.InRange(maxProgress, 1U, 99U);
 	}
@@ -163,7 +163,7 @@ public class FlashUtilityToolTests : IDisposable
 				Assert.False(Control<Button>("m_pBtnFlash").Enabled);
 				Assert.NotEqual("FLASHING CANCELLED", Status);
 			}
-			return Done("m_pCommandThread", "m_pCommandThread1");
+			return Done("m_FlashThread", "m_FlashStatusThread");
 		});
 		Assert.Equal("SUCCESS", Status);
 		// Long enough at the recovery's 115200 for more than one tick.

@@ -114,7 +114,7 @@ internal partial class Module1
 	/// Flashes the firmware file through the flash library with these line settings; its result
 	/// code (0 success, 1 failed, 2 cancelled, 3 bad file).
 	/// </summary>
-	internal unsafe static int nk(CHookFlashDLL* e, int nPort, int nBaudrate, string strFile, int nInterface, string strParity, string strStopBits, string strDataBits, string strFlowControl)
+	internal unsafe static int FlashFirmware(CHookFlashDLL* e, int nPort, int nBaudrate, string strFile, int nInterface, string strParity, string strStopBits, string strDataBits, string strFlowControl)
 	{
 		LogData("Flashing " + strFile + " on port " + nPort + " at " + nBaudrate + ", interface " + nInterface + ", parity " + strParity + ", stop bits " + strStopBits + ", data bits " + strDataBits + ", flow control " + strFlowControl);
 		return FirmwareFlash.Flash(nPort, nBaudrate, strFile, nInterface, strParity, strStopBits, strDataBits, strFlowControl, ProgressCallback(), e);
@@ -123,7 +123,7 @@ internal partial class Module1
 	/// <summary>
 	/// Cancels the flash or recovery under way.
 	/// </summary>
-	internal unsafe static void ne(CHookFlashDLL* e)
+	internal unsafe static void CancelFlash(CHookFlashDLL* e)
 	{
 		LogData("Cancelling the download");
 		FirmwareFlash.Cancel();
@@ -148,7 +148,7 @@ internal partial class Module1
 
 	/// <summary>
 	/// The start: the window without arguments; with them, a console flash with the arguments in
-	/// nk's order, its message printed and its code the exit status.
+	/// FlashFirmware's order, its message printed and its code the exit status.
 	/// </summary>
 	[STAThread]
 	internal unsafe static int Main(string[] args)
@@ -173,7 +173,7 @@ internal partial class Module1
 			Console.WriteLine("usage: FlashUtilityTool.exe <port> <baud rate> <firmware file> <interface> <parity> <stop bits> <data bits> <flow control>");
 			return 1;
 		}
-		g_errorcodes = nk(obj, int.Parse(args[0]), int.Parse(args[1]), args[2], int.Parse(args[3]), args[4], args[5], args[6], args[7]);
+		g_errorcodes = FlashFirmware(obj, int.Parse(args[0]), int.Parse(args[1]), args[2], int.Parse(args[3]), args[4], args[5], args[6], args[7]);
 		Console.WriteLine(GetErrorMessage(null, g_errorcodes));
 		return g_errorcodes;
 	}

@@ -440,7 +440,8 @@ internal partial class Module1
 		// through, and only if the hook was registered.
 		if (ExitHookRegistered != 0 && Interlocked.Exchange(ref ExitGuardFlag, 1) == 0)
 		{
-			// LoadCount counts module loads; only the last one to unload calls UninitializeDefaultDomain().
+			// LoadCount counts module loads; only the last one to unload calls
+			// UninitializeDefaultDomain().
 			bool flag = Interlocked.Decrement(ref LoadCount) == 0;
 			_app_exit_callback();
 			if (flag)
@@ -719,8 +720,8 @@ internal partial class Module1
 				break;
 			case 2u:
 				Console.WriteLine("in close event");
-				// On close, ne(obj) runs before the shorter pause and the exit.
-				ne(obj);
+				// On close, CancelFlash(obj) runs before the shorter pause and the exit.
+				CancelFlash(obj);
 				Sleep(1000u);
 				Application.ExitThread();
 				Application.Exit();

@@ -26,7 +26,7 @@ namespace FlashUtilityTool
         /// <summary>
         /// the components go with the window
         /// </summary>
-        private void oc()
+        private void DisposeComponents()
         {
             if (components != null)
             {
@@ -164,7 +164,7 @@ namespace FlashUtilityTool
 
             Module1.g_bFlash = true;
             // Closed mid-transfer, the window is gone before the status thread's last update.
-            m_pCommandThread1 = new Thread(() =>
+            m_FlashStatusThread = new Thread(() =>
             {
                 try
                 {
@@ -174,18 +174,18 @@ namespace FlashUtilityTool
                 {
                 }
             });
-            m_pCommandThread1.IsBackground = true;
-            m_pCommandThread1.Start();
+            m_FlashStatusThread.IsBackground = true;
+            m_FlashStatusThread.Start();
             // FlashThread waits for the status thread, so that one starts first.
-            m_pCommandThread = new Thread(FlashThread);
-            m_pCommandThread.IsBackground = true;
-            m_pCommandThread.Start();
+            m_FlashThread = new Thread(FlashThread);
+            m_FlashThread.IsBackground = true;
+            m_FlashThread.Start();
         }
 
         private unsafe void m_buttonCancelDownload_Click(object sender, EventArgs e)
         {
             LogData("Cancel download clicked");
-            Module1.ne(obj);
+            Module1.CancelFlash(obj);
         }
 
         /// <summary>

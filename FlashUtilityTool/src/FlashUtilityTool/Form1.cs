@@ -60,12 +60,12 @@ namespace FlashUtilityTool
         private System.Windows.Forms.Label m_pLblStatus;
         private System.Windows.Forms.Label m_pLblDownload;
         private System.Windows.Forms.ToolTip m_tooltip;
-        private Thread m_pCommandThread;
+        private Thread m_FlashThread;
         private Thread m_RecoveryStatusThread;
         private Thread m_RecoveryThread;
         
 
-        private Thread m_pCommandThread1;
+        private Thread m_FlashStatusThread;
         /// <summary>
         /// object for hook firmware tool dll
         /// </summary>
@@ -597,7 +597,7 @@ namespace FlashUtilityTool
             try
             {
                 // call the flash function in the dlls
-                Module1.g_errorcodes = Module1.nk(obj,portnumber, Form1.s_nBaudrate, Form1.s_strMocfPath, Form1.intrface, Form1.s_strParity, Form1.s_strStopbits, Form1.s_strDatabits, Form1.s_strFlowControl);
+                Module1.g_errorcodes = Module1.FlashFirmware(obj,portnumber, Form1.s_nBaudrate, Form1.s_strMocfPath, Form1.intrface, Form1.s_strParity, Form1.s_strStopbits, Form1.s_strDatabits, Form1.s_strFlowControl);
                 LogData("Flashing status" + Module1.g_errorcodes);
                 // The catch below clears it as well if the call above throws.
                 Module1.g_bFlash = false;
@@ -615,7 +615,7 @@ namespace FlashUtilityTool
             try
             {
                 // The status thread ends on the cleared flag; its last tick lands before the result.
-                m_pCommandThread1.Join();
+                m_FlashStatusThread.Join();
                 Enablectrls();
 
                 StatusUpdate();
@@ -635,7 +635,7 @@ namespace FlashUtilityTool
         /// <summary>
         /// function calls for the functions in c#
         /// </summary>
-        private void Func()
+        private void ShowFlashProgress()
         {
 
             #region Progress_Bar
@@ -645,9 +645,9 @@ namespace FlashUtilityTool
             m_pPrgBarDownload.Value = (int)Module1.g_nProgress;
             m_pPrgBarDownload.Refresh();
             #endregion
-            // count is static and shared with RecFunc. Even ticks show the red warning and odd
-            // ticks only switch the background back to white, so the text stays but blinks. One
-            // full blink spans two ticks.
+            // count is static and shared with ShowRecoveryProgress. Even ticks show the red warning
+            // and odd ticks only switch the background back to white, so the text stays but blinks.
+            // One full blink spans two ticks.
             count++;
             if (count % 2 == 0)
             {
@@ -671,14 +671,15 @@ namespace FlashUtilityTool
             Module1.Sleep(1000);
         }
 
-        private void RecFunc()
+        private void ShowRecoveryProgress()
         {
 
             #region Progress_Bar
             m_pPrgBarDownload.Value = (int)Module1.g_nProgress;
             m_pPrgBarDownload.Refresh();
             #endregion
-            // Shares count with Func, so the blink phase carries over from one run to the next.
+            // Shares count with ShowFlashProgress, so the blink phase carries over from one run to
+            // the next.
             count++;
             if (count % 2 == 0)
             {
@@ -874,7 +875,7 @@ namespace FlashUtilityTool
             // until progress reaches exactly 100 or another thread clears g_bFlash.
             bool bFlash = true;
             // register the progress callback
-            callback = new MyCallback(Func);
+            callback = new MyCallback(ShowFlashProgress);
             if (Module1.g_bFlash == bFlash)
             {
 
@@ -986,7 +987,7 @@ namespace FlashUtilityTool
                     if (Module1.g_nProgress > 0)
                     {
                         LogData("calling the cancel method in form closing");
-                        Module1.ne(obj);
+                        Module1.CancelFlash(obj);
                         Module1.g_bRecovery = false;
                         Module1.g_bFlash = false;
                     }
@@ -1009,7 +1010,7 @@ namespace FlashUtilityTool
             // Same exit rules as FlashStatusThread, but driven by g_bRecovery. It returns at once
             // if recovery is not flagged on entry.
             bool bFlash = true;
-            callback = new MyCallback(RecFunc);
+            callback = new MyCallback(ShowRecoveryProgress);
             if (Module1.g_bRecovery == bFlash)
             {
 
@@ -1090,7 +1091,7 @@ namespace FlashUtilityTool
             {
                 try
                 {
-                    oc();
+                    DisposeComponents();
                 }
                 finally
                 {
