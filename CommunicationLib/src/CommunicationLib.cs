@@ -524,9 +524,8 @@ internal partial class CommunicationLib
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (CommunicationLib.EnsureAtExitTable() == flag)
+		if (CommunicationLib.EnsureAtExitTable())
 		{
 			// 128 bytes holds 32 four-byte function pointers, matching the list size set to 32.
 			IntPtr value = Marshal.AllocHGlobal(128);
@@ -541,8 +540,7 @@ internal partial class CommunicationLib
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (CommunicationLib.EnsureAtExitTable() == flag)
+		if (CommunicationLib.EnsureAtExitTable())
 		{
 			IntPtr value = Marshal.AllocHGlobal(128);
 			CommunicationLib.__onexitbegin_app_domain = (delegate*<void>*)value.ToPointer();

@@ -246,7 +246,7 @@ internal partial class Module1
 	public static extern unsafe int _vswprintf(char* p0, char* p1, sbyte* p2);
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool IsDllMainNotSet()
+	internal static bool IsDllMainSet()
 	{
 		int num;
 		// uint.MaxValue marks an unset reason. Any other value, including 0 (detach), counts as
@@ -265,13 +265,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsDllMainProcessAttach()
 	{
-		return (byte)((__native_dllmain_reason == 1) ? 1u : 0u) != 0;
+		return __native_dllmain_reason == 1;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsDllMainProcessDetach()
 	{
-		return (byte)((__native_dllmain_reason == 0) ? 1u : 0u) != 0;
+		return __native_dllmain_reason == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -320,7 +320,7 @@ internal partial class Module1
 		}
 		int num3;
 		// Returns true when the reason is set but is neither 1 (attach) nor 0 (detach).
-		if ((byte)((__native_dllmain_reason == 1) ? 1u : 0u) == 0 && (byte)((__native_dllmain_reason == 0) ? 1u : 0u) == 0)
+		if (__native_dllmain_reason != 1 && __native_dllmain_reason != 0)
 		{
 			num3 = 1;
 		}
@@ -458,7 +458,7 @@ internal partial class Module1
 		try
 		{
 			// Decrement first; UninitializeDefaultDomain() runs only when this was the last load.
-			bool num = ((Interlocked.Decrement(ref LoadCount) == 0) ? 1u : 0u) != 0;
+			bool num = Interlocked.Decrement(ref LoadCount) == 0;
 			InvokeAppExitCallback();
 			if (num)
 			{
@@ -592,9 +592,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool num = true;
 		int result = 0;
-		if (EnsureAtExitTable() == num)
+		if (EnsureAtExitTable())
 		{
 			// 128 bytes holds 32 four-byte function pointers, which matches the size of 32. Begin
 			// equal to end means the list is empty.
@@ -610,8 +609,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool num = true;
-		if (EnsureAtExitTable() == num)
+		if (EnsureAtExitTable())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (delegate*<void>*)intPtr.ToPointer();
@@ -739,7 +737,7 @@ internal partial class Module1
 		{
 			// The int at byte offset 8 of obj acts as a logging switch; only the value 1 enables
 			// writing.
-			if (*(int*)((nint)obj + 2 * 4) == 1)
+			if (*(int*)((nint)obj + 8) == 1)
 			{
 				// The first field of obj is a pointer to a null-terminated UTF-16 path. The file is
 				// opened in append mode, so earlier runs are kept.
@@ -760,9 +758,9 @@ internal partial class Module1
 	{
 		// Percent done as a whole number; the cast truncates. For example, 512 of 2048 bytes sent
 		// gives 25.
-		g_nProgress = (uint)((double)(float)(double)f_nTotalBytesTransmitted / (double)(float)(double)f_TotalBytes * 100.0);
+		g_nProgress = (uint)((double)(float)f_nTotalBytesTransmitted / (float)f_TotalBytes * 100.0);
 		// bfirstime makes the progress notice print only once per run, and only in console mode.
-		if (f_TotalBytes >= f_nTotalBytesTransmitted && g_bConsole && bfirstime == true)
+		if (f_TotalBytes >= f_nTotalBytesTransmitted && g_bConsole && bfirstime)
 		{
 			Console.WriteLine("Flashing is in Progress");
 			bfirstime = false;

@@ -1,5 +1,5 @@
 // Stand-in for the C++/CLI runtime that the C++ compiler supplied to FlashUtilityTool.exe: the
-// start-up and exit state and helpers that Module1.cs's plumbing (IsDllMainNotSet ...
+// start-up and exit state and helpers that Module1.cs's plumbing (IsDllMainSet ...
 // ResolveFunctionPointer) names, and the C++ standard library types of the std imports. Nothing
 // in this program runs that plumbing; these declarations only let it compile.
 using System.Runtime.InteropServices;

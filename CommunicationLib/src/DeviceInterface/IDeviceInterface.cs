@@ -126,7 +126,7 @@ namespace DeviceInterface
         {
             // The device path is asked for only while the link is open; otherwise nothing is
             // written to the buffer.
-            if (this.m_bOpened == true)
+            if (this.m_bOpened)
             {
                 m_pInterface->GetDevicePath(wchPath, nSize);
                 return true;

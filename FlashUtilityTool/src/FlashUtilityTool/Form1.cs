@@ -588,8 +588,6 @@ namespace FlashUtilityTool
         /// </summary>
         private unsafe void FlashThread()
         {
-            Exception _pException1 = null;
-            Exception _pException = null;
             // The settings are read from the static fields at this point, so they must be filled
             // in before this thread starts. The result code is kept in Module1.g_errorcodes for
             // UpdateReturnvalues. Clearing g_bFlash afterwards ends the do-while loop in
@@ -605,8 +603,7 @@ namespace FlashUtilityTool
             }
             catch (Exception e)
             {
-                _pException1 = e;
-                LogData("Exception in serial flash" + _pException1.Message.ToString());
+                LogData("Exception in serial flash" + e.Message);
                 Module1.g_bFlash = false;
             }
             // This block runs whether or not the call above threw. Controls are re-enabled first
@@ -622,8 +619,7 @@ namespace FlashUtilityTool
             }
             catch (Exception e)
             {
-                _pException = e;
-                LogData("Exception in status update after serial flash" + _pException.Message.ToString());
+                LogData("Exception in status update after serial flash" + e.Message);
 
             }
 
@@ -654,15 +650,13 @@ namespace FlashUtilityTool
 
                 m_pTxtStatus.Text = "Dont Unplug the device.";
                 m_pTxtStatus.Refresh();
-                Color red = Color.Red;
 
-                m_pTxtStatus.BackColor = red;
+                m_pTxtStatus.BackColor = Color.Red;
                 m_pTxtStatus.Refresh();
             }
             else
             {
-                Color color1 = System.Drawing.Color.White;
-                m_pTxtStatus.BackColor = color1;
+                m_pTxtStatus.BackColor = Color.White;
                 m_pTxtStatus.Refresh();
 
             }
@@ -686,15 +680,13 @@ namespace FlashUtilityTool
 
                 m_pTxtStatus.Text = "Dont Unplug the device Recovery in Progress.";
                 m_pTxtStatus.Refresh();
-                Color red = Color.Red;
 
-                m_pTxtStatus.BackColor = red;
+                m_pTxtStatus.BackColor = Color.Red;
                 m_pTxtStatus.Refresh();
             }
             else
             {
-                Color color1 = System.Drawing.Color.White;
-                m_pTxtStatus.BackColor = color1;
+                m_pTxtStatus.BackColor = Color.White;
                 m_pTxtStatus.Refresh();
 
             }
@@ -745,8 +737,7 @@ namespace FlashUtilityTool
 
             m_pPrgBarDownload.Refresh();
 
-            Color color = System.Drawing.Color.White;
-            m_pTxtStatus.BackColor = color;
+            m_pTxtStatus.BackColor = Color.White;
             // Both RECOVERED_SUCCESSFULLY and RECOVERY_NOT_NEEDED count as success. Any other
             // status is reported as a failed recovery.
             if (Module1.recoverystatus != FIRMWARE_RECOVERY_STATUS.RECOVERED_SUCCESSFULLY && Module1.recoverystatus != FIRMWARE_RECOVERY_STATUS.RECOVERY_NOT_NEEDED)
@@ -785,8 +776,7 @@ namespace FlashUtilityTool
             #region Status_TextBox
             // Restores the start-up value so the next flash begins in the same state as the first.
             b_FirstTime = true;
-            Color color = System.Drawing.Color.White;
-            m_pTxtStatus.BackColor = color;
+            m_pTxtStatus.BackColor = Color.White;
             m_pTxtStatus.Refresh();
             #endregion
 
@@ -873,10 +863,9 @@ namespace FlashUtilityTool
         {
             // Returns at once if g_bFlash is already false on entry. Otherwise it polls every 200
             // until progress reaches exactly 100 or another thread clears g_bFlash.
-            bool bFlash = true;
             // register the progress callback
             callback = new MyCallback(ShowFlashProgress);
-            if (Module1.g_bFlash == bFlash)
+            if (Module1.g_bFlash)
             {
 
                 do
@@ -909,7 +898,7 @@ namespace FlashUtilityTool
                     }
 
                 }
-                while (Module1.g_bFlash == bFlash);
+                while (Module1.g_bFlash);
             }
 
         }
@@ -924,12 +913,11 @@ namespace FlashUtilityTool
 
             // Only two values come out. A checked USB or HID button gives INTERFACE_USB_HID, and
             // every other state, including no selection, gives INTERFACE_RS232.
-            bool flag = true;
-            if (m_pRdbRs232.Checked == flag)
+            if (m_pRdbRs232.Checked)
             {
                 return (int)Interface_Type.INTERFACE_RS232;
             }
-            if (m_pRdbUsb.Checked == flag || m_pRdbHid.Checked == flag)
+            if (m_pRdbUsb.Checked || m_pRdbHid.Checked)
             {
                 return (int)Interface_Type.INTERFACE_USB_HID;
             }
@@ -981,7 +969,7 @@ namespace FlashUtilityTool
                 // The cancel call is made only when obj is non-null and progress is above 0. The
                 // Enable* methods reset progress to 0 after a run, so closing an idle window skips
                 // the call.
-                if ((IntPtr)obj != IntPtr.Zero)
+                if (obj != null)
                 {
                     // check progress is > 0 means there is something to cancel before closing.
                     if (Module1.g_nProgress > 0)
@@ -1009,9 +997,8 @@ namespace FlashUtilityTool
         {
             // Same exit rules as FlashStatusThread, but driven by g_bRecovery. It returns at once
             // if recovery is not flagged on entry.
-            bool bFlash = true;
             callback = new MyCallback(ShowRecoveryProgress);
-            if (Module1.g_bRecovery == bFlash)
+            if (Module1.g_bRecovery)
             {
 
                 do
@@ -1027,7 +1014,7 @@ namespace FlashUtilityTool
                         break;
                     }
                 }
-                while (Module1.g_bRecovery == bFlash);
+                while (Module1.g_bRecovery);
 
             }
 
