@@ -168,12 +168,12 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??4_Container_base@std@@QAEAAU01@ABU01@@Z", SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern unsafe CopyBuffer* AssignCopyBuffer(CopyBuffer* p0, CopyBuffer* p1);
+	public static extern unsafe _Container_base* AssignContainerBase(_Container_base* p0, _Container_base* p1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??4_Iterator_base@std@@QAEAAU01@ABU01@@Z", SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern unsafe MoveBuffer* AssignMoveBuffer(MoveBuffer* p0, MoveBuffer* p1);
+	public static extern unsafe _Iterator_base* AssignIteratorBase(_Iterator_base* p0, _Iterator_base* p1);
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?what@exception@std@@UBEPBDXZ", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]

@@ -41,12 +41,12 @@ namespace std
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	internal struct CopyBuffer
+	internal struct _Container_base
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	internal struct MoveBuffer
+	internal struct _Iterator_base
 	{
 	}
 
