@@ -68,7 +68,7 @@ internal partial class CommunicationLib
 	{
 		// Every byte starts at zero; the link state and the handle slots then take -1, "none",
 		// as ResetLink and CloseHandles leave them.
-		for (int i = 0; i < 10484; i += 4)
+		for (int i = 0; i < sizeof(HSMLLIO_internal); i += 4)
 		{
 			*(int*)((byte*)pI + i) = 0;
 		}

@@ -579,7 +579,7 @@ internal partial class CommunicationLib
 	{
 		// The buffer is 10484 bytes; every offset used in this file, up to 10480 plus 4, must stay
 		// inside it.
-		HSMLLIO_internal* ptr = (HSMLLIO_internal*)CommunicationLib.@new(10484U);
+		HSMLLIO_internal* ptr = (HSMLLIO_internal*)CommunicationLib.@new((uint)sizeof(HSMLLIO_internal));
 		bool flag = false;
 		HSMLLIO_internal* value;
 		try

@@ -58,7 +58,7 @@ namespace DeviceInterface
             {
                 try
                 {
-                    HSMLLIO_internal* pInternal = (HSMLLIO_internal*)Helpers.SafeHelper.CreateNativeCObject(10484);
+                    HSMLLIO_internal* pInternal = (HSMLLIO_internal*)Helpers.SafeHelper.CreateNativeCObject(sizeof(HSMLLIO_internal));
                     if (pInternal != (HSMLLIO_internal*)0)
                     {
                         try
